@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // Must run before any window is created; per-process DPI mode cannot be changed once it is
+        // set.
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}

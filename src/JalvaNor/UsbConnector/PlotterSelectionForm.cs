@@ -1,0 +1,85 @@
+using JalvaNor.Capturador;
+
+namespace JalvaNor.UsbConnector;
+
+/// <summary>
+/// Lists every detected plotter and lets the operator pick one; the chosen device is persisted by
+/// UsbPlotterDetector.Select.
+/// </summary>
+public sealed class PlotterSelectionForm : Form
+{
+    private readonly Action _changed;
+    private readonly ListView _devices = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+
+    public PlotterSelectionForm(Action changed)
+    {
+        _changed = changed;
+        Text = "JalvaNor — escolher plotter";
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        StartPosition = FormStartPosition.CenterScreen;
+        MinimumSize = new Size(720, 330);
+        Size = new Size(820, 390);
+        _devices.Columns.Add("Estado", 100);
+        _devices.Columns.Add("Plotter / dispositivo", 250);
+        _devices.Columns.Add("Porta", 80);
+        _devices.Columns.Add("Identificação", 120);
+        _devices.Columns.Add("Uso", 130);
+        _devices.DoubleClick += (_, _) => SelectCurrent();
+
+        var use = new Button { Text = "Usar esta plotter", AutoSize = true };
+        use.Click += (_, _) => SelectCurrent();
+
+        var refresh = new Button { Text = "Atualizar lista", AutoSize = true };
+        refresh.Click += (_, _) => RefreshDevices();
+
+        var info = new Label
+        {
+            Text = "Conecte e ligue a máquina. O JalvaNor guarda a escolha neste computador.",
+            AutoSize = true,
+            ForeColor = Color.DimGray,
+            Padding = new Padding(8, 8, 0, 0)
+        };
+
+        var panel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(8) };
+        panel.Controls.Add(use);
+        panel.Controls.Add(refresh);
+        panel.Controls.Add(info);
+        Controls.Add(_devices);
+        Controls.Add(panel);
+
+        // Detection runs once the window is visible rather than in the constructor, so the form
+        // appears before the device scan finishes.
+        Shown += (_, _) => RefreshDevices();
+    }
+
+    private void RefreshDevices()
+    {
+        _devices.Items.Clear();
+        foreach (var d in UsbPlotterDetector.DetectAll())
+        {
+            // The device key travels in Tag so selection does not depend on the displayed text or
+            // column order.
+            var item = new ListViewItem(d.IsPresent ? "Conectada" : "Desconectada") { Tag = d.DeviceKey };
+            item.SubItems.Add(d.DisplayName);
+            item.SubItems.Add(d.UsbPort);
+            // Shows the pair as "VID:PID", joined by a colon.
+            item.SubItems.Add($"{d.Vid}:{d.Pid}");
+            item.SubItems.Add(d.IsSelected ? "Selecionada" : string.Empty);
+            if (d.IsSelected) item.Font = new Font(item.Font, FontStyle.Bold);
+            if (!d.IsPresent) item.ForeColor = Color.Gray;
+            _devices.Items.Add(item);
+        }
+    }
+
+    private void SelectCurrent()
+    {
+        if (_devices.SelectedItems.Count == 0) return;
+        var key = _devices.SelectedItems[0].Tag?.ToString();
+        // A blank key or a null result from Select aborts without notifying the owner or reloading
+        // the list.
+        if (string.IsNullOrWhiteSpace(key) || UsbPlotterDetector.Select(key) is null) return;
+        _changed();
+        // Reloading moves the bold "Selecionada" marker to the newly chosen device.
+        RefreshDevices();
+    }
+}
