@@ -31,7 +31,7 @@ public static class UsbPlotterDetector
     private const int CmLocateDevnodeNormal = 0;
     private const uint DnStarted = 0x00000008;
 
-    private static readonly Regex UsbPathPattern = new(
+    internal static readonly Regex UsbPathPattern = new(
         @"^\\\\\?\\usb#vid_(?<vid>[0-9a-f]{4})&pid_(?<pid>[0-9a-f]{4})(?:&[^#]+)*#(?<instance>[^#]+)#",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 

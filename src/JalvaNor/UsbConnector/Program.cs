@@ -256,7 +256,7 @@ public sealed class HttpBridge : IDisposable
         response.ContentType = "application/json; charset=utf-8";
         // Length is set before writing so the body goes out with a fixed length, not chunked.
         response.ContentLength64 = bytes.Length;
-        await response.OutputStream.WriteAsync(bytes);
+        await response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
         response.Close();
     }
 
@@ -273,4 +273,18 @@ public sealed class HttpBridge : IDisposable
 
     private sealed record SendJob(string Data, string Label);
     private sealed record DeviceSelection(string Key);
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        // Holding this named mutex for the whole process keeps a second copy from starting; a
+        // later launch exits immediately.
+        using var mutex = new Mutex(true, @"Local\JalvaNor.ConectorUSB", out var created);
+        if (!created) return;
+        ApplicationConfiguration.Initialize();
+        Application.Run(new ConnectorContext());
+    }
 }
