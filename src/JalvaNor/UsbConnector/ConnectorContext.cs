@@ -7,13 +7,15 @@ namespace JalvaNor.UsbConnector;
 /// </summary>
 public sealed class ConnectorContext : ApplicationContext
 {
-    private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext();
+    private readonly Control _ui = new();
     private readonly HttpBridge _bridge;
     private readonly NotifyIcon _icon;
     private PlotterSelectionForm? _selection;
 
     public ConnectorContext()
     {
+        // Created on the UI thread; the bridge's callbacks are marshalled through it.
+        _ui.CreateControl();
         var menu = new ContextMenuStrip();
         menu.Items.Add("Escolher plotter…", null, (_, _) => ShowSelection());
         menu.Items.Add("Sair", null, (_, _) => ExitThread());
@@ -30,7 +32,7 @@ public sealed class ConnectorContext : ApplicationContext
     }
 
     // The bridge calls back from its worker threads; the icon is touched only on the UI thread.
-    private void StatusChanged() => _ui.Post(_ => RefreshStatus(), null);
+    private void StatusChanged() => _ui.BeginInvoke(new Action(RefreshStatus));
 
     private void RefreshStatus()
     {
@@ -60,6 +62,7 @@ public sealed class ConnectorContext : ApplicationContext
         _icon.Visible = false;
         _icon.Dispose();
         _selection?.Close();
+        _ui.Dispose();
         base.ExitThreadCore();
     }
 }
