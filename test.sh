@@ -16,6 +16,7 @@ export STUB_USB_DEVICES=$run/devices MONO_REGISTRY_PATH=$run/registry
 source stubs/env.sh
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 HOME=$run LD_PRELOAD=$STUB_PRELOAD xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  tests/JalvaNor.UsbConnector.Tests/bin/Release/net48/JalvaNor.UsbConnector.Tests.dll -noshadow | tee "$run/out"
+  tests/JalvaNor.UsbConnector.Tests/bin/Release/net48/JalvaNor.UsbConnector.Tests.dll -noshadow | tee "$run/out" || status=$?
 grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$run/out" | tail -1 |
   awk -F'[:,] ' '{ print $2 - $4 - $6 - $8 " passed, " $4 + $6 " failed, " $8 " skipped" }'
+exit "${status:-0}"
