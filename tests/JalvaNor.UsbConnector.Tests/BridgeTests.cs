@@ -98,10 +98,16 @@ public class BridgeTests : DeviceLayer, IDisposable
         using var input = new FileStream(plotter, FileMode.Open, FileAccess.Read);
         var buffer = new byte[4096];
         long received = input.Read(buffer, 0, buffer.Length);
+        Assert.True(Mutex.TryOpenExisting(@"Local\JalvaNor.ConectorUSB.Transmitting", out var watcher));
         var second = await Json(HttpMethod.Post, "api/send", job, HttpStatusCode.Conflict);
         var cancel = await Json(HttpMethod.Post, "api/cancel", string.Empty);
         for (int read; (read = input.Read(buffer, 0, buffer.Length)) > 0;) received += read;
         var canceled = await first;
+        using (watcher)
+        {
+            Assert.True(watcher.WaitOne(0));
+            watcher.ReleaseMutex();
+        }
 
         Assert.True((bool)second["busy"]!);
         Assert.True((bool)cancel["canceled"]!);

@@ -10,6 +10,7 @@ public sealed class PlotterSelectionForm : Form
 {
     private readonly Action _changed;
     private readonly ListView _devices = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+    private Font? _selectedFont;
 
     public PlotterSelectionForm(Action changed)
     {
@@ -50,6 +51,7 @@ public sealed class PlotterSelectionForm : Form
         // Detection runs once the window is visible rather than in the constructor, so the form
         // appears before the device scan finishes.
         Shown += (_, _) => RefreshDevices();
+        Disposed += (_, _) => _selectedFont?.Dispose();
     }
 
     private void RefreshDevices()
@@ -65,7 +67,7 @@ public sealed class PlotterSelectionForm : Form
             // Shows the pair as "VID:PID", joined by a colon.
             item.SubItems.Add($"{d.Vid}:{d.Pid}");
             item.SubItems.Add(d.IsSelected ? "Selecionada" : string.Empty);
-            if (d.IsSelected) item.Font = new Font(item.Font, FontStyle.Bold);
+            if (d.IsSelected) item.Font = _selectedFont ??= new Font(item.Font, FontStyle.Bold);
             if (!d.IsPresent) item.ForeColor = Color.Gray;
             _devices.Items.Add(item);
         }

@@ -181,11 +181,12 @@ public sealed class HttpBridge : IDisposable
                     await WriteJson(response, 409, new { success = false, busy = true, message = "Já existe uma transmissão em andamento. Aguarde a conclusão ou interrompa o envio atual antes de iniciar outro trabalho." });
                     return;
                 }
-                // Held only for this request and released on dispose; the "Local\" name scopes it
+                // Held only while this request writes to the plotter; the "Local\" name scopes it
                 // to the current session, so another process can see a transmission is running.
-                // The created-new flag is discarded, so this never waits for or refuses on another
+                // It is taken with a zero wait, so this never waits for or refuses on another
                 // holder.
-                using var hardwareGuard = new Mutex(true, @"Local\JalvaNor.ConectorUSB.Transmitting", out _);
+                using var hardwareGuard = new Mutex(false, @"Local\JalvaNor.ConectorUSB.Transmitting");
+                var ownsHardwareGuard = hardwareGuard.WaitOne(0);
                 // Linked to the bridge's stop token, so Dispose also interrupts a running
                 // transmission as well as /api/cancel.
                 using var sendCancellation = CancellationTokenSource.CreateLinkedTokenSource(_stop?.Token ?? CancellationToken.None);
@@ -202,10 +203,20 @@ public sealed class HttpBridge : IDisposable
                     {
                         // The progress callback runs on the sending thread; storing under the gate
                         // lets a concurrent cancel read a consistent count.
-                        int written = UsbPlotterTransport.Send(device, payload, sendCancellation.Token, value =>
+                        int written;
+                        try
                         {
-                            lock (_activeSendGate) _activeBytesWritten = value;
-                        });
+                            written = UsbPlotterTransport.Send(device, payload, sendCancellation.Token, value =>
+                            {
+                                lock (_activeSendGate) _activeBytesWritten = value;
+                            });
+                        }
+                        finally
+                        {
+                            // Released on the thread that took it, before an await can move on to
+                            // another; disposing only closes the handle and keeps it owned.
+                            if (ownsHardwareGuard) hardwareGuard.ReleaseMutex();
+                        }
                         _statusChanged();
                         await WriteJson(response, 200, new { success = true, bytesWritten = written, deviceName = device.DisplayName, deviceUsbPort = device.UsbPort });
                     }
