@@ -181,11 +181,11 @@ public static class UsbPlotterDetector
         {
             // Fallback for a saved key holding only "VID:PID": accepted only when exactly one
             // device matches, so two identical models never get guessed between.
-            var ids = sorted.Where(item =>
+            var legacy = sorted.Where(item =>
                 (item.Vid + ":" + item.Pid).Equals(selectedKey, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (ids.Count == 1)
+            if (legacy.Count == 1)
             {
-                selected = ids[0];
+                selected = legacy[0];
             }
         }
 

@@ -57,18 +57,18 @@ public sealed class PlotterSelectionForm : Form
     private void RefreshDevices()
     {
         _devices.Items.Clear();
-        foreach (var d in UsbPlotterDetector.DetectAll())
+        foreach (var device in UsbPlotterDetector.DetectAll())
         {
             // The device key travels in Tag so selection does not depend on the displayed text or
             // column order.
-            var item = new ListViewItem(d.IsPresent ? "Conectada" : "Desconectada") { Tag = d.DeviceKey };
-            item.SubItems.Add(d.DisplayName);
-            item.SubItems.Add(d.UsbPort);
+            var item = new ListViewItem(device.IsPresent ? "Conectada" : "Desconectada") { Tag = device.DeviceKey };
+            item.SubItems.Add(device.DisplayName);
+            item.SubItems.Add(device.UsbPort);
             // Shows the pair as "VID:PID", joined by a colon.
-            item.SubItems.Add($"{d.Vid}:{d.Pid}");
-            item.SubItems.Add(d.IsSelected ? "Selecionada" : string.Empty);
-            if (d.IsSelected) item.Font = _selectedFont ??= new Font(item.Font, FontStyle.Bold);
-            if (!d.IsPresent) item.ForeColor = Color.Gray;
+            item.SubItems.Add($"{device.Vid}:{device.Pid}");
+            item.SubItems.Add(device.IsSelected ? "Selecionada" : string.Empty);
+            if (device.IsSelected) item.Font = _selectedFont ??= new Font(item.Font, FontStyle.Bold);
+            if (!device.IsPresent) item.ForeColor = Color.Gray;
             _devices.Items.Add(item);
         }
     }
