@@ -162,8 +162,7 @@ public sealed class HttpBridge : IDisposable
                 if (request.ContentLength64 <= 0 || request.ContentLength64 > MaxJobBytes)
                     throw new InvalidOperationException("Tamanho de trabalho inválido.");
                 using var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? System.Text.Encoding.UTF8);
-                var body = await reader.ReadToEndAsync();
-                var job = JsonSerializer.Deserialize<SendJob>(body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                var job = JsonSerializer.Deserialize<SendJob>(await reader.ReadToEndAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (string.IsNullOrWhiteSpace(job?.Data)) throw new InvalidOperationException("O trabalho PLT está vazio.");
                 var device = UsbPlotterDetector.Detect();
                 if (device is null || !device.IsPresent) throw new InvalidOperationException("A STM3210 CUTTER não está conectada.");
